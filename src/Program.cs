@@ -117,6 +117,8 @@ namespace MessagingProxy
             while (true)
             {
                 var outStr = processOutput.ReadLine();
+                if (outStr == null)
+                    return;
                 // Empty lines from the child are never forwarded.
                 if (!String.IsNullOrEmpty(outStr))
                 {

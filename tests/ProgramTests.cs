@@ -95,5 +95,21 @@ namespace MessagingProxy.Tests
                 Stop(proxy);
             }
         }
+
+        [Fact]
+        public void ExitsWhenChildOutputAndInputHaveEnded()
+        {
+            var proxy = Start("true");
+            try
+            {
+                proxy.StandardInput.Close();
+                Assert.True(proxy.WaitForExit(10000));
+                Assert.Equal(0, proxy.ExitCode);
+            }
+            finally
+            {
+                Stop(proxy);
+            }
+        }
     }
 }
