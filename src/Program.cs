@@ -42,6 +42,7 @@ namespace MessagingProxy
                 Task.Factory.StartNew(() => InputThread(process.StandardInput)),
                 Task.Factory.StartNew(() => OutputThread(process.StandardOutput))
             });
+            process.Dispose();
         }
 
         private void InputThread(StreamWriter processInput)
@@ -53,7 +54,7 @@ namespace MessagingProxy
                 // A short read means the stream ended mid-prefix or before it, which stops
                 // forwarding input.
                 if (ReadFully(stdin, lenBuffer, lenBuffer.Length) < lenBuffer.Length)
-                    return;
+                    break;
                 // BitConverter uses the machine's byte order, so the prefix is little-endian on
                 // usual .NET Framework hosts. A zero or negative size reads no payload and moves
                 // on to the next prefix.
@@ -62,16 +63,25 @@ namespace MessagingProxy
                 {
                     var inBuffer = ReadMessage(stdin, size);
                     if (inBuffer == null)
-                        return;
+                        break;
                     var msg = Encoding.UTF8.GetString(inBuffer);
                     // Each payload must be a JSON string literal. For example, the bytes "hi"
-                    // (with quotes) become hi, which reaches the child as one line.
-                    msg = JsonConvert.DeserializeObject<string>(msg);
+                    // (with quotes) become hi, which reaches the child as one line. Any other
+                    // payload is skipped.
+                    try
+                    {
+                        msg = JsonConvert.DeserializeObject<string>(msg);
+                    }
+                    catch (JsonException)
+                    {
+                        continue;
+                    }
 
                     processInput.Write(msg + "\n");
                     processInput.Flush();
                 }
             }
+            processInput.Close();
         }
 
         /// <summary>

@@ -65,13 +65,16 @@ namespace MessagingProxy.Tests
                         Send(input, Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(message)));
                     Send(input, new byte[0]);
                     Send(input, Encoding.UTF8.GetBytes("\"\""));
+                    Send(input, Encoding.UTF8.GetBytes("not json"));
                     Send(input, Encoding.UTF8.GetBytes("\"after\""));
+                    input.Close();
                 });
                 var output = proxy.StandardOutput.BaseStream;
                 var received = Task.Run(() => Enumerable.Range(0, 4).Select(i => Receive(output)).ToArray());
 
                 Assert.True(received.Wait(TimeSpan.FromSeconds(60)));
                 Assert.Equal(messages.Concat(new[] { "after" }).Select(JsonConvert.SerializeObject), received.Result);
+                Assert.True(proxy.WaitForExit(10000));
             }
             finally
             {
