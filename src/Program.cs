@@ -39,8 +39,8 @@ namespace MessagingProxy
             // Run returns only after both relay loops have finished.
             Task.WaitAll(new Task[]
             {
-                Task.Factory.StartNew(() => InputThread(process.StandardInput)),
-                Task.Factory.StartNew(() => OutputThread(process.StandardOutput))
+                Task.Factory.StartNew(() => InputThread(process.StandardInput), TaskCreationOptions.LongRunning),
+                Task.Factory.StartNew(() => OutputThread(process.StandardOutput), TaskCreationOptions.LongRunning)
             });
             process.Dispose();
         }
